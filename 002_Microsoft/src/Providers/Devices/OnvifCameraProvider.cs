@@ -368,7 +368,7 @@ namespace Providers.Devices
             catch (Exception e)
             {
                 AppLogging.LogError<OnvifCameraProvider>("camera/deviceinfo throws an " + e.Message);
-                throw new AgentException(State.InternalServerError, $"failed to get the requested DNS information:{e}");
+                throw new AgentException(State.InternalServerError, $"failed to get the requested device information:{e}");
             }
         }
 

@@ -25,24 +25,24 @@ namespace Providers.Devices {
         public Models.AgentResponse OnUpdateConfig(Models.AgentRequest agentRequest) {
             AppLogging.LogInformation<TelemetryUpdateProvider>($"deviceManagement/telemetry/config was called");
             string failedResult = "Can't update the telemetry config";
-            // Default reply is State.OK carrying the failure text, so an empty or null check
+            // Default reply is State.Ok carrying the failure text, so an empty or null check
             // result still returns OK with that message.
-            Models.AgentResponse response = RequestHelper.CreateAgentResponseWithBody(State.OK, Encoding.UTF8.GetBytes(failedResult));
+            Models.AgentResponse response = RequestHelper.CreateAgentResponseWithBody(State.Ok, Encoding.UTF8.GetBytes(failedResult));
             try {
                 // WhenAll over one task yields a one-element array; reading Result blocks this
                 // thread until the retries finish.
                 var updateConfigResults = Task.WhenAll(UpdateConfigAsync());
                 if (updateConfigResults != null && updateConfigResults.Result != null && updateConfigResults.Result.First() != null) {
                     failedResult = updateConfigResults.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.OK, failedResult);
+                    response = RequestHelper.CreateAgentResponse(State.Ok, failedResult);
                 }
                 AppLogging.LogInformation<TelemetryUpdateProvider>($"deviceManagement/telemetry/config finished");
             }
             catch (System.Exception e) {
                 AppLogging.LogError<TelemetryUpdateProvider>($"deviceManagement/telemetry/config throws an {e.Message}.");
                 // Any exception, including one rethrown after the last retry, becomes an
-                // InternalError AgentException with the full exception text.
-                throw new Models.AgentException(State.InternalError, $"failed to update telemetry config:{e}");
+                // InternalServerError AgentException with the full exception text.
+                throw new Models.AgentException(State.InternalServerError, $"failed to update telemetry config:{e}");
             }
             return response;
         }
