@@ -1,6 +1,5 @@
 // Stand-in for the ONVIF client library, which no registry serves: the media service calls,
 // sent through the CameraManager's connection.
-using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace OnvifCamera
