@@ -36,10 +36,12 @@ namespace Camera
         private readonly CameraDescription description;
         private readonly HttpListener listener = new HttpListener();
         private readonly UdpClient discovery;
+        private readonly string authorization;
 
         public CameraDevice(CameraDescription description, int httpPort, int discoveryPort)
         {
             this.description = description;
+            this.authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes($"{description.Username}:{description.Password}"));
             this.ServiceAddress = $"http://127.0.0.1:{httpPort}/onvif/device_service";
             this.listener.Prefixes.Add($"http://127.0.0.1:{httpPort}/");
             this.listener.Start();
@@ -108,8 +110,7 @@ namespace Camera
 
         private (int Status, string ContentType, byte[] Body) Respond(HttpListenerRequest request)
         {
-            var credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{this.description.Username}:{this.description.Password}"));
-            if (request.Headers["Authorization"] != $"Basic {credentials}")
+            if (request.Headers["Authorization"] != this.authorization)
             {
                 return Error(401, "wrong user name or password");
             }
