@@ -3,8 +3,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Camera;
 using OnvifCamera;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Jpeg;
@@ -48,6 +50,9 @@ namespace Microsoft.AzurePercept.Agents.Tests
             var profiles = await this.CallAsync<ProfileInfo[]>("mediaprofiles", this.service.CameraBody());
 
             Assert.Equal(new[] { "profile_main:1280x720", "profile_sub:640x360" }, profiles.Select(p => $"{p.Token}:{p.Width}x{p.Height}"));
+            using var noProfiles = new CameraDevice(new CameraDescription { Username = "admin", Password = "camera-password" }, ServiceFixture.FreePort(SocketType.Stream, ProtocolType.Tcp), ServiceFixture.FreePort(SocketType.Dgram, ProtocolType.Udp));
+            var fallback = await this.CallAsync<string>("mediaprofiles", this.service.CameraBody().Replace(this.service.Camera.ServiceAddress, noProfiles.ServiceAddress));
+            Assert.Equal("Can't find the requested media profiles", fallback);
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace Microsoft.AzurePercept.Agents.Tests
             return new HttpClient(handler) { BaseAddress = new Uri("http://localhost/") };
         }
 
-        private static int FreePort(SocketType socketType, ProtocolType protocolType)
+        internal static int FreePort(SocketType socketType, ProtocolType protocolType)
         {
             using var socket = new Socket(AddressFamily.InterNetwork, socketType, protocolType);
             socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));

@@ -34,11 +34,11 @@ namespace Microsoft.AzurePercept.Agents.Tests
                 .Append(("/deviceManagement/deviceinfo", "get"));
             Assert.Equal(expected.OrderBy(path => path.Item1), paths.EnumerateObject().Select(path => (path.Name, path.Value.EnumerateObject().Single().Name)).OrderBy(path => path.Item1));
             string[] Properties(string route) => paths.GetProperty(camera + route).GetProperty("post").GetProperty("requestBody").GetProperty("content")
-                .GetProperty("application/json").GetProperty("schema").GetProperty("properties").EnumerateObject().Select(property => property.Name).ToArray();
-            Assert.Equal(new[] { "duration" }, Properties("discovery"));
-            Assert.Equal(new[] { "uri", "username", "password" }, Properties("dnsinfo"));
-            Assert.Equal(new[] { "videosourcetoken", "uri", "username", "password" }, Properties("videosourceconfig"));
-            Assert.Equal(new[] { "mediaprofiletoken", "uri", "username", "password" }, Properties("snapshot"));
+                .GetProperty("application/json").GetProperty("schema").GetProperty("properties").EnumerateObject().Select(property => $"{property.Name}:{property.Value.GetProperty("type").GetString()}").ToArray();
+            Assert.Equal(new[] { "duration:integer" }, Properties("discovery"));
+            Assert.Equal(new[] { "uri:string", "username:string", "password:string" }, Properties("dnsinfo"));
+            Assert.Equal(new[] { "videosourcetoken:string", "uri:string", "username:string", "password:string" }, Properties("videosourceconfig"));
+            Assert.Equal(new[] { "mediaprofiletoken:string", "uri:string", "username:string", "password:string" }, Properties("snapshot"));
         }
 
         [Fact]

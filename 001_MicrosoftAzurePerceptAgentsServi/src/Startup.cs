@@ -191,7 +191,13 @@ namespace Microsoft.AzurePercept.Agents.Service
             {
                 property.Add(prop.Name, new OpenApiSchema()
                 {
-                    Type = prop.PropertyType.Name.ToLower()
+                    // OpenAPI names every whole number "integer" and every other number "number".
+                    Type = Type.GetTypeCode(prop.PropertyType) switch
+                    {
+                        >= TypeCode.SByte and <= TypeCode.UInt64 => "integer",
+                        TypeCode.Single or TypeCode.Double or TypeCode.Decimal => "number",
+                        _ => prop.PropertyType.Name.ToLower()
+                    }
                 });
             }
             return new OpenApiRequestBody

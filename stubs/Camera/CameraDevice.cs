@@ -120,8 +120,8 @@ namespace Camera
             {
                 deviceRequest = JsonSerializer.Deserialize<DeviceRequest>(reader.ReadToEnd(), Json);
             }
-            var profile = this.description.Profiles.FirstOrDefault(p => p.Token == deviceRequest.Token);
-            var sourceConfig = this.description.VideoSourceConfigurations.FirstOrDefault(c => c.Token == deviceRequest.Token);
+            var profile = this.description.Profiles?.FirstOrDefault(p => p.Token == deviceRequest.Token);
+            var sourceConfig = this.description.VideoSourceConfigurations?.FirstOrDefault(c => c.Token == deviceRequest.Token);
             switch (deviceRequest.Command)
             {
                 case "Connect":

@@ -126,7 +126,7 @@ namespace Providers.Devices
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var responseBody = "{{\"Can't find the requested media profiles}}";
+            var responseBody = "\"Can't find the requested media profiles\"";
             var requestPayload = new RequestPayload();
 
             if (request.Body.Length != 0)
@@ -203,7 +203,7 @@ namespace Providers.Devices
                 throw new AgentException(State.BadRequest, "empty request body");
             }
 
-            var responseBody = "{{\"Can't find the requested rtsp stream uri.\"}}";
+            var responseBody = "\"Can't find the requested rtsp stream uri.\"";
             var requestPayload = JsonSerializer.Deserialize<MediaProfilePayload>(Encoding.UTF8.GetString(request.Body));
 
             AgentResponse response = RequestHelper.CreateAgentResponseWithBody(State.Ok, Encoding.UTF8.GetBytes(responseBody), "application/json; charset=utf-8");
@@ -275,7 +275,7 @@ namespace Providers.Devices
                 throw new AgentException(State.BadRequest, "empty request body");
             }
 
-            var responseBody = "{{\"Can't find the requested DNS information.\"}}";
+            var responseBody = "\"Can't find the requested DNS information.\"";
             var requestPayload = JsonSerializer.Deserialize<RequestPayload>(Encoding.UTF8.GetString(request.Body));
 
             AgentResponse response = RequestHelper.CreateAgentResponseWithBody(State.Ok, Encoding.UTF8.GetBytes(responseBody), "application/json; charset=utf-8");
@@ -340,7 +340,7 @@ namespace Providers.Devices
                 throw new AgentException(State.BadRequest, "empty request body");
             }
 
-            var responseBody = "{{\"Can't get the basic information from the device.\"}}";
+            var responseBody = "\"Can't get the basic information from the device.\"";
             var requestPayload = JsonSerializer.Deserialize<RequestPayload>(Encoding.UTF8.GetString(request.Body));
             var uri = new Uri(requestPayload.uri);
             var userName = requestPayload.username;
@@ -406,7 +406,7 @@ namespace Providers.Devices
                 throw new AgentException(State.BadRequest, "empty request body");
             }
 
-            var responseBody = "{{\"Can't get the video source configuration from the device.\"}}";
+            var responseBody = "\"Can't get the video source configuration from the device.\"";
             var requestPayload = JsonSerializer.Deserialize<RequestPayload>(Encoding.UTF8.GetString(request.Body));
             var uri = new Uri(requestPayload.uri);
             var userName = requestPayload.username;
@@ -473,7 +473,7 @@ namespace Providers.Devices
                 throw new AgentException(State.BadRequest, "empty request body");
             }
 
-            var responseBody = "{{\"Can't get the video source configuration from the device.\"}}";
+            var responseBody = "\"Can't get the video source configuration from the device.\"";
             var requestPayload = JsonSerializer.Deserialize<VideoConfigRequestPayload>(Encoding.UTF8.GetString(request.Body));
             var uri = new Uri(requestPayload.uri);
             var userName = requestPayload.username;
@@ -540,7 +540,7 @@ namespace Providers.Devices
                 throw new AgentException(State.BadRequest, "empty request body");
             }
 
-            var responseBody = "{{\"Can't get the request snapshot.\"}}";
+            var responseBody = "\"Can't get the request snapshot.\"";
             var requestPayload = JsonSerializer.Deserialize<MediaProfilePayload>(Encoding.UTF8.GetString(request.Body));
             var uri = new Uri(requestPayload.uri);
             var userName = requestPayload.username;
