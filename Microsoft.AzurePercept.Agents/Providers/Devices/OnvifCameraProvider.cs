@@ -34,7 +34,7 @@ namespace Providers.Devices
         {
             AppLogging.LogInformation<OnvifCameraProvider>("Camera/discovery was called");
 
-            var timeInMillisecond = (uint)5000;
+            uint timeInMillisecond = 5000;
             var discoveredCameras = 0;
             var timeoutDuration = new TimeoutDuration();
 
@@ -67,8 +67,7 @@ namespace Providers.Devices
                 // empty list is returned then.
                 if (responseStream.Result.FirstOrDefault() != null)
                 {
-                    var discoveredCamerasFirstOrDefault = responseStream.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, discoveredCamerasFirstOrDefault, "application/json; charset=utf-8");
+                    response = RequestHelper.CreateAgentResponse(State.Ok, responseStream.Result.First(), "application/json; charset=utf-8");
                 }
 
                 AppLogging.LogInformation<OnvifCameraProvider>("Camera/discovery finished");
@@ -146,8 +145,7 @@ namespace Providers.Devices
                 // assigned it. In that case the fallback body is kept.
                 if (responseStream.Result.First() != null)
                 {
-                    var mediaProfileInfosFirstOrDefault = responseStream.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, mediaProfileInfosFirstOrDefault, "application/json; charset=utf-8");
+                    response = RequestHelper.CreateAgentResponse(State.Ok, responseStream.Result.First(), "application/json; charset=utf-8");
                 }
 
                 AppLogging.LogInformation<OnvifCameraProvider>("camera/mediaprofiles finished");
@@ -217,8 +215,7 @@ namespace Providers.Devices
 
                 if (responseStream.Result.First() != null)
                 {
-                    var mediaStreamUriNameFirstOrDefault = responseStream.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, mediaStreamUriNameFirstOrDefault, "application/json; charset=utf-8");
+                    response = RequestHelper.CreateAgentResponse(State.Ok, responseStream.Result.First(), "application/json; charset=utf-8");
                 }
                 AppLogging.LogInformation<OnvifCameraProvider>("Camera/rtspstreamuri finished");
                 return response;
@@ -293,8 +290,7 @@ namespace Providers.Devices
                 // never used here.
                 if (responseStream != null)
                 {
-                    var responseFirstOrDefault = responseStream.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, responseFirstOrDefault, "application/json; charset=utf-8");
+                    response = RequestHelper.CreateAgentResponse(State.Ok, responseStream.Result.First(), "application/json; charset=utf-8");
                 }
                 AppLogging.LogInformation<OnvifCameraProvider>("camera/dnsinfo finished");
                 return response;
@@ -358,8 +354,7 @@ namespace Providers.Devices
                 // the same way.
                 if (!string.IsNullOrEmpty(responseStream.Result.ToString()))
                 {
-                    var responseFirstOrDefault = responseStream.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, responseFirstOrDefault, "application/json; charset=utf-8");
+                    response = RequestHelper.CreateAgentResponse(State.Ok, responseStream.Result.First(), "application/json; charset=utf-8");
                 }
 
                 AppLogging.LogInformation<OnvifCameraProvider>("camera/deviceinfo finished");
@@ -423,8 +418,7 @@ namespace Providers.Devices
                 // is.
                 if (!string.IsNullOrEmpty(responseStream.Result.ToString()))
                 {
-                    var responseFirstOrDefault = responseStream.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, responseFirstOrDefault, "application/json; charset=utf-8");
+                    response = RequestHelper.CreateAgentResponse(State.Ok, responseStream.Result.First(), "application/json; charset=utf-8");
                 }
 
                 AppLogging.LogInformation<OnvifCameraProvider>("camera/videosourceconfigs finished");
@@ -443,17 +437,17 @@ namespace Providers.Devices
             var retryPolicy = CreateRetryPolicy(50, 3);
             SourceConfig[] videoSourceConfigs = null;
 
-            var GetDeviceInfoAction = new Action(() =>
+            var GetVideoSourceConfigsAction = new Action(() =>
             {
                 var manager = CameraManager.CreateCameraManager(uri, userName, password).Result;
-                var mediaContoller = manager.CreateMediaController();
-                videoSourceConfigs = mediaContoller.GetSourceConfigsAsync().Result;
+                var mediaController = manager.CreateMediaController();
+                videoSourceConfigs = mediaController.GetSourceConfigsAsync().Result;
             });
 
             await mutex.WaitAsync().ConfigureAwait(false);
             try
             {
-                retryPolicy.Execute(GetDeviceInfoAction);
+                retryPolicy.Execute(GetVideoSourceConfigsAction);
                 AppLogging.LogInformation<OnvifCameraProvider>($"VideoSource Configs:{videoSourceConfigs}");
             }
             finally
@@ -489,8 +483,7 @@ namespace Providers.Devices
 
                 if (!string.IsNullOrEmpty(responseStream.Result.ToString()))
                 {
-                    var responseFirstOrDefault = responseStream.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, responseFirstOrDefault, "application/json; charset=utf-8");
+                    response = RequestHelper.CreateAgentResponse(State.Ok, responseStream.Result.First(), "application/json; charset=utf-8");
                 }
                 AppLogging.LogInformation<OnvifCameraProvider>("camera/videosourceconfig finished");
                 return response;
@@ -510,17 +503,17 @@ namespace Providers.Devices
             // only matters if the policy swallowed the error, which it does not.
             SourceConfig videoSourceConfig = new SourceConfig();
 
-            var GetDeviceInfoAction = new Action(() =>
+            var GetVideoSourceConfigAction = new Action(() =>
             {
                 var manager = CameraManager.CreateCameraManager(uri, userName, password).Result;
-                var mediaContoller = manager.CreateMediaController();
-                videoSourceConfig = mediaContoller.GetSourceConfigAsync(videoSourceToken).Result;
+                var mediaController = manager.CreateMediaController();
+                videoSourceConfig = mediaController.GetSourceConfigAsync(videoSourceToken).Result;
             });
 
             await mutex.WaitAsync().ConfigureAwait(false);
             try
             {
-                retryPolicy.Execute(GetDeviceInfoAction);
+                retryPolicy.Execute(GetVideoSourceConfigAction);
                 AppLogging.LogInformation<OnvifCameraProvider>($"VideoSource Configs:{videoSourceConfig}");
             }
             finally
