@@ -24,17 +24,17 @@ namespace Providers.Devices {
 
         public Models.AgentResponse OnUpdateConfig(Models.AgentRequest agentRequest) {
             AppLogging.LogInformation<TelemetryUpdateProvider>($"deviceManagement/telemetry/config was called");
-            string failedResult = "Can't update the telemetry config";
+            string result = "Can't update the telemetry config";
             // Default reply is State.Ok carrying the failure text, so an empty or null check
             // result still returns OK with that message.
-            Models.AgentResponse response = RequestHelper.CreateAgentResponseWithBody(State.Ok, Encoding.UTF8.GetBytes(failedResult));
+            Models.AgentResponse response = RequestHelper.CreateAgentResponseWithBody(State.Ok, Encoding.UTF8.GetBytes(result));
             try {
                 // WhenAll over one task yields a one-element array; reading Result blocks this
                 // thread until the retries finish.
                 var updateConfigResults = Task.WhenAll(UpdateConfigAsync());
                 if (updateConfigResults != null && updateConfigResults.Result != null && updateConfigResults.Result.First() != null) {
-                    failedResult = updateConfigResults.Result.First();
-                    response = RequestHelper.CreateAgentResponse(State.Ok, failedResult);
+                    result = updateConfigResults.Result.First();
+                    response = RequestHelper.CreateAgentResponse(State.Ok, result);
                 }
                 AppLogging.LogInformation<TelemetryUpdateProvider>($"deviceManagement/telemetry/config finished");
             }
