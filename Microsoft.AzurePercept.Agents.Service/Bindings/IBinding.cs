@@ -5,7 +5,6 @@ namespace Microsoft.AzurePercept.Agents.Service.Bindings
     /// </summary>
     public interface IBinding
     {       
-        private static readonly string _type;
         public string Type { get; }     
     }
 }
